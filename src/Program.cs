@@ -97,6 +97,7 @@ namespace Lorvator.Updater
                 UpdateApplier updateApplier = new UpdateApplier();
                 updateApplier.Packages = packages;
                 updateApplier.Start();
+                Application.Run(new Updater());
             }
         }
 

@@ -1,0 +1,7 @@
+namespace Lorvator.Languages
+{
+    public interface ILocalizable
+    {
+        void Localize();
+    }
+}
