@@ -71,15 +71,22 @@ namespace Lorvator.Updater
                     {
                         foreach (Process process in processes)
                         {
-                            if (String.Compare(process.ProcessName, "ContentManager", true) == 0 ||
-                                String.Compare(process.ProcessName, "POWERPNT", true) == 0 ||
-                                String.Compare(process.ProcessName, "AnswerKey", true) == 0 ||
-                                String.Compare(process.ProcessName, "Survey", true) == 0 ||
-                                String.Compare(process.ProcessName, "LorvatorTray", true) == 0 ||                                
-                                String.Compare(process.ProcessName, "WizTeach", true) == 0)
+                            try
                             {
-                                atleastOneAppRunning = true;
+                                if (String.Compare(process.ProcessName, "ContentManager", true) == 0 ||
+                                    String.Compare(process.ProcessName, "POWERPNT", true) == 0 ||
+                                    String.Compare(process.ProcessName, "AnswerKey", true) == 0 ||
+                                    String.Compare(process.ProcessName, "Survey", true) == 0 ||
+                                    String.Compare(process.ProcessName, "LorvatorTray", true) == 0 ||                                
+                                    String.Compare(process.ProcessName, "WizTeach", true) == 0)
+                                {
+                                    atleastOneAppRunning = true;
 
+                                }
+                            }
+                            catch (InvalidOperationException)
+                            {
+                                // the process has ended since the list was taken
                             }
                         }
 
