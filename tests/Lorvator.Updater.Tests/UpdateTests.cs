@@ -121,7 +121,6 @@ namespace Lorvator.Updater.Tests
         {
             String tray = Path.Combine(home, "LorvatorTray");
             File.Copy("/bin/sleep", tray);
-            Process.Start("chmod", "+x \"" + tray + "\"").WaitForExit();
             Package("Pkg1", "setup.exe", "echo setup ran >> " + log);
             using (Process app = Process.Start(tray, "2"))
             {
