@@ -91,8 +91,9 @@ namespace Lorvator.Updater
             {
                 Process p = Process.Start(processToRun, processParams);
                 p.WaitForExit(1800000); // 30 minutes
+                DateTime waitEnd = DateTime.Now.AddMinutes(30);
                 bool runningMsiExec = true;
-                while (runningMsiExec)
+                while (runningMsiExec && DateTime.Now < waitEnd)
                 {
                     runningMsiExec = this.MSIExecRunning() || this.SetupExeRunning();
                     Thread.Sleep(500);
@@ -129,8 +130,9 @@ namespace Lorvator.Updater
             {
                 Process p = Process.Start(processToRun, processParams);
                 p.WaitForExit(1800000); // 30 minutes
+                DateTime waitEnd = DateTime.Now.AddMinutes(30);
                 bool runningMsiExec = true;
-                while (runningMsiExec)
+                while (runningMsiExec && DateTime.Now < waitEnd)
                 {
                     runningMsiExec = this.MSIExecRunning() || this.SetupExeRunning();
                     Thread.Sleep(500);
