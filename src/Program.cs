@@ -44,8 +44,7 @@ namespace Lorvator.Updater
                     else if (arg.StartsWith("/packages", StringComparison.OrdinalIgnoreCase))
                     {
                         String[] splitArgs = arg.Split('=');
-                        String[] splitPakcages = splitArgs[1].Split(';');
-                        packages = splitPakcages;
+                        packages = splitArgs[1].Split(';');
                     }
                 }
 
