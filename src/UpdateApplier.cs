@@ -165,10 +165,10 @@ namespace Lorvator.Updater
                 {
                     if (Program.StartTray)
                     {
-                        String tryAppPath = Path.Combine(installPath, "LorvatorTray.exe");
-                        if (File.Exists(tryAppPath))
+                        String trayAppPath = Path.Combine(installPath, "LorvatorTray.exe");
+                        if (File.Exists(trayAppPath))
                         {
-                            Process.Start(tryAppPath);
+                            Process.Start(trayAppPath);
                         }
                     }
 
