@@ -235,8 +235,8 @@ namespace Lorvator.Updater
             foreach (ManagementObject serviceObject in objectSearcher.Get())
             {
                 String[] userinfo = new string[2];
-                serviceObject.InvokeMethod("GetOwner", (object[])userinfo);
-                if (userinfo[0] != null && userinfo[0].ToString() == user)
+                serviceObject.InvokeMethod("GetOwner", userinfo);
+                if (userinfo[0] != null && userinfo[0] == user)
                 {
                     retVal = true;
                     break;
@@ -259,8 +259,8 @@ namespace Lorvator.Updater
             foreach (ManagementObject serviceObject in objectSearcher.Get())
             {
                 String[] userinfo = new string[2];
-                serviceObject.InvokeMethod("GetOwner", (object[])userinfo);
-                if (userinfo[0] != null && userinfo[0].ToString() == user)
+                serviceObject.InvokeMethod("GetOwner", userinfo);
+                if (userinfo[0] != null && userinfo[0] == user)
                 {
                     retVal = true;
                     break;
