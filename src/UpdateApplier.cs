@@ -232,10 +232,10 @@ namespace Lorvator.Updater
 
             ManagementObjectSearcher objectSearcher = new ManagementObjectSearcher(objectQuery);
 
-            foreach (ManagementObject serviceObject in objectSearcher.Get())
+            foreach (ManagementObject processObject in objectSearcher.Get())
             {
                 String[] userinfo = new string[2];
-                serviceObject.InvokeMethod("GetOwner", userinfo);
+                processObject.InvokeMethod("GetOwner", userinfo);
                 if (userinfo[0] != null && userinfo[0] == user)
                 {
                     retVal = true;
@@ -256,10 +256,10 @@ namespace Lorvator.Updater
 
             ManagementObjectSearcher objectSearcher = new ManagementObjectSearcher(objectQuery);
 
-            foreach (ManagementObject serviceObject in objectSearcher.Get())
+            foreach (ManagementObject processObject in objectSearcher.Get())
             {
                 String[] userinfo = new string[2];
-                serviceObject.InvokeMethod("GetOwner", userinfo);
+                processObject.InvokeMethod("GetOwner", userinfo);
                 if (userinfo[0] != null && userinfo[0] == user)
                 {
                     retVal = true;
